@@ -1,0 +1,340 @@
+using System;
+using System.Threading;
+using System.Diagnostics;
+using System.Windows.Forms;
+using System.Drawing;
+using Microsoft.Win32;
+
+
+namespace Solvelin.AIEBrowser
+{
+    //-----CLASS----------------------------------------------------------------------
+
+    // Panel owning child browser process control.
+    public class aiebrowser : Panel
+    {
+        public delegate void aieBrowserMessageHandler(aieBrowserEventArgs e);
+
+        //--------------------------------------------------------------------------------
+
+        private const int KeepAliveInterval = 5000;
+        private IntPtr m_aieHwnd = IntPtr.Zero;
+        private Thread m_KeepAlive = null;
+        private bool m_SetupDone = false;
+
+        // Constructor.
+        public aiebrowser()
+        {
+            this.SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
+        }
+        /// <summary>
+        /// Wraps an already started hidden host window. The owner process id is sent at once, while
+        /// the keep-alive thread is created but not started until the panel handle exists and the
+        /// host has been re-parented.
+        /// </summary>
+        public aiebrowser(IntPtr aieHwnd, string initial_url, aiefarm.BROWSER_TYPE btype)
+        {
+            m_aieHwnd = aieHwnd;
+            BrowserType = btype;
+
+            this.BackColor = Color.Green;
+            this.HandleCreated += new EventHandler(aiebrowser_HandleCreated);
+
+            int pid = Process.GetCurrentProcess().Id;
+            iemessage msg = iemessage.RegisterOwner(pid);
+            AIESendMessage(msg);
+
+            m_KeepAlive = new Thread(this.KeepAlive);
+            m_KeepAlive.IsBackground = true;
+
+            // The navigation is sent right away, before the host is embedded, so the page can load
+            // while the browser waits in the pool.
+            if(!String.IsNullOrEmpty(initial_url))
+                this.Navigate(initial_url);
+        }
+        public aiefarm.BROWSER_TYPE BrowserType
+        {
+            get;
+            protected set;
+        }
+        public void ShowDevTools()
+        {
+            iemessage msg = iemessage.ShowDevTools();
+            AIESendMessage(msg);
+        }
+        //--------------------------------------------------------------------------------
+
+        // Pass Navigate message to browser.
+        public void Navigate(string url)
+        {
+            iemessage msg = iemessage.NavigateCommand(url);
+            AIESendMessage(msg);
+        }
+
+        public void EvalScript(string script)
+        {
+            iemessage msg = iemessage.EvalScript(script);
+            AIESendMessage(msg);
+        }
+
+        public void GoForward() 
+        {
+            iemessage msg = iemessage.GoForward();
+            AIESendMessage(msg);
+        }
+        public void GoBack()
+        {
+            iemessage msg = iemessage.GoBack();
+            AIESendMessage(msg);
+        }
+        public void DoRefresh() 
+        {
+            iemessage msg = iemessage.Refresh();
+            AIESendMessage(msg);
+        }
+
+        public void Moved()
+        {
+            // Sizing one pixel wider and then back to the real width makes the host see two size
+            // changes, so it lays out again even when the panel size is unchanged.
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width + 1, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE));
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE));
+        }
+
+        // Pass SetContextMenuStrip message to browser.
+        public void SetContextMenuStrip(ContextMenuStrip cm)
+        {
+            iemessage msg = iemessage.SetContextMenuStrip(cm);
+            AIESendMessage(msg);
+        }
+
+        //--------------------------------------------------------------------------------
+        private void SetupBrowser()
+        {
+            // Setup runs once per panel. A handle that is created again does not re-parent the
+            // host or start the keep-alive thread a second time.
+            if (m_SetupDone) return;
+            m_SetupDone = true;
+
+            // The host is hidden while its style and parent change, and is shown only once it is a
+            // borderless child of this panel.
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.HIDEWINDOW));
+            Thread.Sleep(30);
+            int style = Win32.GetWindowLong(m_aieHwnd, Win32.GWL_STYLE);
+            // A negative value means the high bit is set, as with WS_POPUP, and the style is then
+            // left as it is.
+            if(style >= 0)
+            {
+                style &= (~(Win32.WS_BORDER | Win32.WS_DLGFRAME));
+                style &= (~0x00040000);    // WS_THICKFRAME
+                style |= Win32.WS_CHILD;
+                Win32.SetWindowLong(m_aieHwnd, Win32.GWL_STYLE, style);
+            }
+            Win32.SetParent(m_aieHwnd, this.Handle);
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.SHOWWINDOW));
+
+            // The host learns the panel handle and colour only after SetParent, so its replies by
+            // WM_COPYDATA go to this panel's WndProc.
+            iemessage msg = iemessage.RegisterParent(this.Handle.ToInt64(), this.BackColor.ToArgb());
+            AIESendMessage(msg);
+
+            // Thread.Start throws if called twice, which the m_SetupDone guard prevents.
+            m_KeepAlive.Start();
+        }
+
+        //--------------------------------------------------------------------------------
+        #region Events
+
+        private void aiebrowser_HandleCreated(object sender, EventArgs e) 
+        {
+            this.SetupBrowser();
+        }
+
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, 
+                            (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.NOMOVE));
+            base.OnSizeChanged(e);
+        }
+        /// <summary>
+        /// Both painting overrides are left empty so the panel never paints over the embedded host
+        /// window, which avoids flicker.
+        /// </summary>
+        protected override void OnPaintBackground(PaintEventArgs e)
+        {
+        }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+        }
+        protected override void Dispose(bool disposing)
+        {
+            // m_Closing is set first, so the Close message is the last one sent, and later calls,
+            // including the keep-alive loop, send nothing.
+            if (disposing)
+            {
+                m_Closing = true;
+                AIESendMessage(iemessage.Close());
+                Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, 0, 0, (Win32.SWP)(Win32.SWP.HIDEWINDOW));
+                // Detaching the host from the panel keeps it from being destroyed together with
+                // the panel handle.
+                Win32.SetParent(m_aieHwnd, IntPtr.Zero);
+            }
+
+            base.Dispose(disposing);
+        }
+        protected override void WndProc(ref System.Windows.Forms.Message m)
+        {
+            switch (m.Msg)
+            {
+                case Win32.WM_COPYDATA:
+                    Win32.COPYDATASTRUCT cm = (Win32.COPYDATASTRUCT)m.GetLParam(typeof(Win32.COPYDATASTRUCT));
+                    // Every WM_COPYDATA is read as an iemessage in XML form, and no other message
+                    // ids are handled here.
+                    iemessage msg = iemessage.FromXml(cm.lpData);
+                    ProcessRemoteMessage(msg);
+                    break;
+
+                default:
+                    base.WndProc(ref m);
+                    break;
+            }
+        }
+        private void ProcessRemoteMessage(iemessage msg)
+        {
+            aieBrowserEventArgs e = new aieBrowserEventArgs(this, msg);
+            switch (msg.Command)
+            {
+                case iemessage.Op.Notify:
+                    switch (msg.NotifyCode)
+                    {
+                        case iemessage.Notification.AddressChanged:
+                            OnAddressChanged(e);
+                            break;
+                        case iemessage.Notification.AddressChanging:
+                            OnAddressChanging(e);
+                            break;
+                        case iemessage.Notification.MenuItemClicked:
+                            OnMenuItemClicked(e);
+                            break;
+                        // FKeyDown and HTMLNotify return early, so they never reach
+                        // aieMessageReceived. Every other message, including unknown notify codes,
+                        // is passed on there as well.
+                        case iemessage.Notification.FKeyDown:
+                            OnFKeyDown(e);
+                            return;
+                        case iemessage.Notification.HTMLNotify:
+                            ONHTMLNotify(e);
+                            return;
+                    }
+                    break;
+            }
+            OnRemoteMessage(e);
+        }
+
+        public event aieBrowserMessageHandler AddressChanged;
+        private void OnAddressChanged(aieBrowserEventArgs e)
+        {
+           if(AddressChanged!=null)
+                AddressChanged(e);
+        }
+
+        public event aieBrowserMessageHandler AddressChanging;
+        private void OnAddressChanging(aieBrowserEventArgs e)
+        {
+            if (AddressChanging != null)
+                AddressChanging(e);
+        }
+
+        public event aieBrowserMessageHandler MenuItemClicked;
+        private void OnMenuItemClicked(aieBrowserEventArgs e)
+        {
+            if (MenuItemClicked != null)
+                MenuItemClicked(e);
+        }
+
+        public event aieBrowserMessageHandler FKeyDown;
+        private void OnFKeyDown(aieBrowserEventArgs e)
+        {
+            if (FKeyDown != null)
+                FKeyDown(e);
+        }
+
+        public event aieBrowserMessageHandler HTMLNotify;
+        private void ONHTMLNotify(aieBrowserEventArgs e)
+        {
+            if (HTMLNotify != null)
+                HTMLNotify(e);
+        }
+
+        public event aieBrowserMessageHandler aieMessageReceived;
+        private void OnRemoteMessage(aieBrowserEventArgs e)
+        {
+            if (aieMessageReceived != null)
+                aieMessageReceived(e);
+        }
+
+        private void KeepAlive()
+        {
+            AIESendMessage(iemessage.KeepAlive());
+            // The loop stops when disposal sets m_Closing or when the host window no longer
+            // exists. A keep-alive is sent every 5 seconds.
+            while (!m_Closing)
+            {
+                Thread.Sleep(KeepAliveInterval);
+                if (!Win32.IsWindow(m_aieHwnd))
+                    return;
+                AIESendMessage(iemessage.KeepAlive());
+            }
+        }
+        #endregion
+
+        public bool IsValidWindow
+        {
+            get
+            {
+                bool valid = Win32.IsWindow(this.m_aieHwnd);
+                return valid;
+            }
+        }
+
+
+
+        //--------------------------------------------------------------------------------
+        // Communications with process.
+        private bool m_Closing = false;
+        private void AIESendMessage(iemessage msg)
+        {
+            if (m_Closing)
+                return;
+            string s = msg.ToXml();
+            // Messages to a host whose window is gone are dropped without an error.
+            if (Win32.IsWindow(m_aieHwnd))
+                Win32.SendWindowsStringMessage(m_aieHwnd, s);
+        }
+
+    }
+
+    public class aieBrowserEventArgs
+    {
+        public aieBrowserEventArgs(aiebrowser sender, iemessage msg)
+        {
+            Browser = sender;
+            Message = msg;
+        }
+        /// <summary>
+        /// Returns an empty string, never null, when the message has no string parameter.
+        /// </summary>
+        public string Url
+        {
+            get
+            {
+                if (Message != null && !string.IsNullOrEmpty(Message.StrParam))
+                    return Message.StrParam;
+                else return string.Empty;
+            }
+        }
+        public iemessage Message;
+        public aiebrowser Browser;
+    }
+
+}
