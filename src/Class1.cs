@@ -168,12 +168,12 @@ namespace Solvelin.AIEBrowser
         }
         protected override void Dispose(bool disposing)
         {
-            // m_Closing is set first, so the Close message is the last one sent, and later calls,
-            // including the keep-alive loop, send nothing.
+            // Close is sent first and m_Closing is set after it, so Close is the last message sent,
+            // and later calls, including the keep-alive loop, send nothing.
             if (disposing)
             {
-                m_Closing = true;
                 AIESendMessage(iemessage.Close());
+                m_Closing = true;
                 Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, 0, 0, (Win32.SWP)(Win32.SWP.HIDEWINDOW));
                 // Detaching the host from the panel keeps it from being destroyed together with
                 // the panel handle.
