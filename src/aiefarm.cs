@@ -152,14 +152,11 @@ namespace Solvelin.AIEBrowser
         public static aiebrowser GetBrowser(Form activeForm, BROWSER_TYPE btype)
         {
             SetActiveForm(activeForm);
-            // A type other than the pool type is never pooled, and a new host process is started
-            // synchronously on the caller's thread.
-            if (m_BrowserType != btype)
-                return GetBrowserInternal(btype);
-
             lock (m_BrList)
             {
-                if (m_BrList.Count > 0)
+                // A type other than the pool type is never pooled, and a new host process is started
+                // synchronously on the caller's thread.
+                if (m_BrowserType == btype && m_BrList.Count > 0)
                 {
                     aiebrowser br = m_BrList[0];
                     m_BrList.RemoveAt(0);
@@ -173,6 +170,12 @@ namespace Solvelin.AIEBrowser
                 }
             }
             aiebrowser new_br = GetBrowserInternal(btype);
+            // A browser started here is handed out too, so End disposes it as well.
+            lock (m_BrList)
+            {
+                if (new_br != null)
+                    m_ActiveBrowsers.Add(new_br);
+            }
             return new_br;
 
         }
@@ -226,14 +229,20 @@ namespace Solvelin.AIEBrowser
             {
                 Thread.Sleep(10);
                 // Polls every 10 ms for the host's labelled window and gives up after 10 s. The
-                // started process is left running in that case.
+                // started process is then ended, so no host is left running without a browser.
                 if (sw.ElapsedMilliseconds > 10000)    // 10 second timeout.
+                {
+                    if (!p.HasExited)
+                        p.Kill();
+                    p.Dispose();
                     return IntPtr.Zero;
+                }
 
                 hwnd = GetExplWindow(p, btype);
             }
             while (hwnd == IntPtr.Zero);
             sw.Stop();
+            p.Dispose();
             // Starting a host can take focus away from the application, so the registered form is
             // activated again on its own UI thread.
             ActivateOnGuiThread();
