@@ -3,7 +3,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
-using Microsoft.Win32;
 
 
 namespace Solvelin.AIEBrowser
@@ -97,8 +96,8 @@ namespace Solvelin.AIEBrowser
         {
             // Sizing one pixel wider and then back to the real width makes the host see two size
             // changes, so it lays out again even when the panel size is unchanged.
-            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width + 1, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE));
-            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE));
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width + 1, this.Height, Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE);
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.NOMOVE);
         }
 
         // Pass SetContextMenuStrip message to browser.
@@ -118,7 +117,7 @@ namespace Solvelin.AIEBrowser
 
             // The host is hidden while its style and parent change, and is shown only once it is a
             // borderless child of this panel.
-            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.HIDEWINDOW));
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.HIDEWINDOW);
             Thread.Sleep(30);
             int style = Win32.GetWindowLong(m_aieHwnd, Win32.GWL_STYLE);
             // A negative value means the high bit is set, as with WS_POPUP, and the style is then
@@ -131,7 +130,7 @@ namespace Solvelin.AIEBrowser
                 Win32.SetWindowLong(m_aieHwnd, Win32.GWL_STYLE, style);
             }
             Win32.SetParent(m_aieHwnd, this.Handle);
-            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.SHOWWINDOW));
+            Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE | Win32.SWP.SHOWWINDOW);
 
             // The host learns the panel handle and colour only after SetParent, so its replies by
             // WM_COPYDATA go to this panel's WndProc.
@@ -153,7 +152,7 @@ namespace Solvelin.AIEBrowser
         protected override void OnSizeChanged(EventArgs e)
         {
             Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, this.Width, this.Height, 
-                            (Win32.SWP)(Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.NOMOVE));
+                            Win32.SWP.NOZORDER | Win32.SWP.NOACTIVATE| Win32.SWP.NOMOVE);
             base.OnSizeChanged(e);
         }
         /// <summary>
@@ -174,7 +173,7 @@ namespace Solvelin.AIEBrowser
             {
                 AIESendMessage(iemessage.Close());
                 m_Closing = true;
-                Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, 0, 0, (Win32.SWP)(Win32.SWP.HIDEWINDOW));
+                Win32.SetWindowPos(m_aieHwnd, IntPtr.Zero, 0, 0, 0, 0, Win32.SWP.HIDEWINDOW);
                 // Detaching the host from the panel keeps it from being destroyed together with
                 // the panel handle.
                 Win32.SetParent(m_aieHwnd, IntPtr.Zero);

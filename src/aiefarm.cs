@@ -223,7 +223,7 @@ namespace Solvelin.AIEBrowser
             p.StartInfo.Arguments = ColorTranslator.ToHtml(m_BackgroundColor);
             p.Start();
 
-            System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
+            Stopwatch sw = new Stopwatch();
             sw.Start();
             do
             {
