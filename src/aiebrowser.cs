@@ -39,9 +39,7 @@ namespace Solvelin.AIEBrowser
             this.BackColor = Color.Green;
             this.HandleCreated += new EventHandler(aiebrowser_HandleCreated);
 
-            int pid = Process.GetCurrentProcess().Id;
-            iemessage msg = iemessage.RegisterOwner(pid);
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.RegisterOwner(Process.GetCurrentProcess().Id));
 
             m_KeepAlive = new Thread(this.KeepAlive);
             m_KeepAlive.IsBackground = true;
@@ -58,38 +56,32 @@ namespace Solvelin.AIEBrowser
         }
         public void ShowDevTools()
         {
-            iemessage msg = iemessage.ShowDevTools();
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.ShowDevTools());
         }
         //--------------------------------------------------------------------------------
 
         // Pass Navigate message to browser.
         public void Navigate(string url)
         {
-            iemessage msg = iemessage.NavigateCommand(url);
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.NavigateCommand(url));
         }
 
         public void EvalScript(string script)
         {
-            iemessage msg = iemessage.EvalScript(script);
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.EvalScript(script));
         }
 
         public void GoForward() 
         {
-            iemessage msg = iemessage.GoForward();
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.GoForward());
         }
         public void GoBack()
         {
-            iemessage msg = iemessage.GoBack();
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.GoBack());
         }
         public void DoRefresh() 
         {
-            iemessage msg = iemessage.Refresh();
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.Refresh());
         }
 
         public void Moved()
@@ -103,8 +95,7 @@ namespace Solvelin.AIEBrowser
         // Pass SetContextMenuStrip message to browser.
         public void SetContextMenuStrip(ContextMenuStrip cm)
         {
-            iemessage msg = iemessage.SetContextMenuStrip(cm);
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.SetContextMenuStrip(cm));
         }
 
         //--------------------------------------------------------------------------------
@@ -134,8 +125,7 @@ namespace Solvelin.AIEBrowser
 
             // The host learns the panel handle and colour only after SetParent, so its replies by
             // WM_COPYDATA go to this panel's WndProc.
-            iemessage msg = iemessage.RegisterParent(this.Handle.ToInt64(), this.BackColor.ToArgb());
-            AIESendMessage(msg);
+            AIESendMessage(iemessage.RegisterParent(this.Handle.ToInt64(), this.BackColor.ToArgb()));
 
             // Thread.Start throws if called twice, which the m_SetupDone guard prevents.
             m_KeepAlive.Start();
@@ -189,8 +179,7 @@ namespace Solvelin.AIEBrowser
                     Win32.COPYDATASTRUCT cm = (Win32.COPYDATASTRUCT)m.GetLParam(typeof(Win32.COPYDATASTRUCT));
                     // Every WM_COPYDATA is read as an iemessage in XML form, and no other message
                     // ids are handled here.
-                    iemessage msg = iemessage.FromXml(cm.lpData);
-                    ProcessRemoteMessage(msg);
+                    ProcessRemoteMessage(iemessage.FromXml(cm.lpData));
                     break;
 
                 default:
@@ -291,8 +280,7 @@ namespace Solvelin.AIEBrowser
         {
             get
             {
-                bool valid = Win32.IsWindow(this.m_aieHwnd);
-                return valid;
+                return Win32.IsWindow(this.m_aieHwnd);
             }
         }
 
@@ -305,10 +293,9 @@ namespace Solvelin.AIEBrowser
         {
             if (m_Closing)
                 return;
-            string s = msg.ToXml();
             // Messages to a host whose window is gone are dropped without an error.
             if (Win32.IsWindow(m_aieHwnd))
-                Win32.SendWindowsStringMessage(m_aieHwnd, s);
+                Win32.SendWindowsStringMessage(m_aieHwnd, msg.ToXml());
         }
 
     }

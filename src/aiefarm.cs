@@ -142,8 +142,7 @@ namespace Solvelin.AIEBrowser
             if (hwnd == IntPtr.Zero)
                 return null;
 
-            aiebrowser br = new aiebrowser(hwnd, m_InitialUrl, btype);
-            return br;
+            return new aiebrowser(hwnd, m_InitialUrl, btype);
         }
         public static aiebrowser GetBrowser(Form activeForm)
         {
@@ -277,12 +276,9 @@ namespace Solvelin.AIEBrowser
             if (btype != BROWSER_TYPE.IEXPLORER)
                 label = ChromeWindowText;
 
-            ProcessThreadCollection threads = p.Threads;
-            List<IntPtr> ids;
-            foreach (ProcessThread t in threads)
+            foreach (ProcessThread t in p.Threads)
             {
-                ids = Win32.GetThreadWindows(t.Id);
-                foreach (IntPtr id in ids)
+                foreach (IntPtr id in Win32.GetThreadWindows(t.Id))
                 {
                     string text = Win32.GetText(id);
                     if (text == label)
