@@ -264,9 +264,9 @@ namespace Solvelin.AIEBrowser
 
         public static bool IsKeyPassable(int code)
         {
-            // Keys with codes up to 0x14 and the four codes 0x25 to 0x28 are not passed on. All
+            // Keys with codes up to Caps Lock and the four arrow keys are not passed on. All
             // others are.
-            if (code > 0x14 && code != 0x25 && code != 0x27 && code != 0x26 && code != 0x28)
+            if (code > (int)Keys.Capital && code != (int)Keys.Left && code != (int)Keys.Right && code != (int)Keys.Up && code != (int)Keys.Down)
                 return true;
             return false;
         }
