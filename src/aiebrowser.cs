@@ -211,7 +211,7 @@ namespace Solvelin.AIEBrowser
                             OnFKeyDown(e);
                             return;
                         case iemessage.Notification.HTMLNotify:
-                            ONHTMLNotify(e);
+                            OnHTMLNotify(e);
                             return;
                     }
                     break;
@@ -248,7 +248,7 @@ namespace Solvelin.AIEBrowser
         }
 
         public event aieBrowserMessageHandler HTMLNotify;
-        private void ONHTMLNotify(aieBrowserEventArgs e)
+        private void OnHTMLNotify(aieBrowserEventArgs e)
         {
             if (HTMLNotify != null)
                 HTMLNotify(e);
